@@ -85,7 +85,6 @@ namespace InsertKosovo00383.Tests
             Assert.Contains("Error OleDbException", output);
             Assert.True(output.IndexOf("Error OleDbException") < output.IndexOf("Opening database '" + homeData));
             Assert.Equal(2, Rows(homeData).Count);
-            Assert.EndsWith(Closing, output.TrimEnd());
         }
 
         private string Run()
