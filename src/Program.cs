@@ -98,6 +98,8 @@ namespace InsertKosovo00383
             {
                 DoInsert(trans, "00383", "Kosovo", 0.149, 0.26);
                 DoInsert(trans, "003834", "Kosovo", 0.459, 0.54);
+
+                trans.Commit();
             }
             catch (InvalidOperationException err)
             {
@@ -112,8 +114,19 @@ namespace InsertKosovo00383
                 }
                 return false;
             }
-
-            trans.Commit();
+            catch (OleDbException err)
+            {
+                Console.WriteLine("Error OleDbException:\r\n" + err.ToString());
+                try
+                {
+                    trans.Rollback();
+                }
+                catch (InvalidOperationException err2)
+                {
+                    Console.WriteLine("Error InvalidOperationException:\r\n" + err2.ToString());
+                }
+                return false;
+            }
 
             return true;
         }
@@ -204,7 +217,11 @@ namespace InsertKosovo00383
                 List<String> possibleRootDirectories = new List<string>();
 
                 string d = rootDirectory.ToString();
-                possibleRootDirectories.AddRange(Directory.GetDirectories(d, "Callshop*"));
+                try
+                {
+                    possibleRootDirectories.AddRange(Directory.GetDirectories(d, "Callshop*"));
+                }
+                catch { }
 
                 d = Path.Combine(rootDirectory.ToString(), "Programme");
                 try

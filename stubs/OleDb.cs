@@ -2,6 +2,7 @@
 // Compiled only off Windows; it holds just the members Program.cs calls and hands the SQL
 // on to SQLite through Mono.Data.Sqlite, so the Data Source file is an SQLite database.
 // The isolation level and the database password have no SQLite counterpart and stay unused.
+// SQLite's errors reach the caller as OleDbException, as Jet's do.
 using System;
 using System.Data;
 using System.Data.Common;
@@ -92,7 +93,14 @@ namespace System.Data.OleDb
 
         public void Commit()
         {
-            Inner.Commit();
+            try
+            {
+                Inner.Commit();
+            }
+            catch (SqliteException err)
+            {
+                throw new OleDbException(err.Message, err);
+            }
         }
 
         public void Rollback()
@@ -141,7 +149,15 @@ namespace System.Data.OleDb
         /// </summary>
         public object ExecuteScalar()
         {
-            object result = command.ExecuteScalar();
+            object result;
+            try
+            {
+                result = command.ExecuteScalar();
+            }
+            catch (SqliteException err)
+            {
+                throw new OleDbException(err.Message, err);
+            }
             if (result is long)
             {
                 return Convert.ToInt32(result);
@@ -151,7 +167,14 @@ namespace System.Data.OleDb
 
         public int ExecuteNonQuery()
         {
-            return command.ExecuteNonQuery();
+            try
+            {
+                return command.ExecuteNonQuery();
+            }
+            catch (SqliteException err)
+            {
+                throw new OleDbException(err.Message, err);
+            }
         }
     }
 

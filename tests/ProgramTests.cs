@@ -72,18 +72,23 @@ namespace InsertKosovo00383.Tests
         }
 
         [Fact]
-        public void ReportsFileThatIsNoDatabaseAndGoesOn()
+        public void ReportsFileThatIsNoDatabaseOrHasNoNumbersTableAndGoesOn()
         {
             string bad = Path.Combine(root, "bad");
+            string noTable = Path.Combine(root, "notable");
             Directory.CreateDirectory(bad);
             File.WriteAllText(Path.Combine(bad, "Numbers.mdb"), "this file is no database, only some text");
+            MakeDatabase(noTable, "ALTER TABLE Numbers RENAME TO Rates");
             WriteRegistryValue("", "DatabasePath", bad);
+            WriteRegistryValue("options", "DB Path", noTable);
             MakeDatabase(homeData);
 
             string output = Run();
 
             Assert.Contains("Error OleDbException", output);
-            Assert.True(output.IndexOf("Error OleDbException") < output.IndexOf("Opening database '" + homeData));
+            Assert.True(output.IndexOf("Error OleDbException") < output.IndexOf("Opening database '" + noTable));
+            int noTableError = output.IndexOf("Error OleDbException", output.IndexOf("Opening database '" + noTable));
+            Assert.InRange(noTableError, 0, output.IndexOf("Opening database '" + homeData));
             Assert.Equal(2, Rows(homeData).Count);
         }
 
